@@ -1,0 +1,6 @@
+namespace DalraBex.Bridge.Contracts;
+
+public interface ISimStateProvider
+{
+    ValueTask<SimStatePayload> ReadCurrentStateAsync(CancellationToken cancellationToken);
+}

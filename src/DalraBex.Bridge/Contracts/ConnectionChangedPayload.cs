@@ -1,0 +1,3 @@
+namespace DalraBex.Bridge.Contracts;
+
+public sealed record ConnectionChangedPayload(bool Connected);

@@ -1,0 +1,6 @@
+namespace DalraBex.Bridge.Providers.SimConnect;
+
+internal sealed record SimConnectFieldDefinition(
+    SimConnectField Field,
+    string SimVarName,
+    string UnitsName);

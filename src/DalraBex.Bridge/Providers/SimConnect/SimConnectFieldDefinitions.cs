@@ -1,0 +1,45 @@
+namespace DalraBex.Bridge.Providers.SimConnect;
+
+internal static class SimConnectFieldDefinitions
+{
+    public static readonly IReadOnlyList<SimConnectFieldDefinition> Ordered =
+    [
+        new(SimConnectField.Latitude, "PLANE LATITUDE", "degrees"),
+        new(SimConnectField.Longitude, "PLANE LONGITUDE", "degrees"),
+        new(SimConnectField.Altitude, "PLANE ALTITUDE", "feet"),
+        new(SimConnectField.GroundVelocity, "GROUND VELOCITY", "knots"),
+        new(SimConnectField.VerticalSpeed, "VERTICAL SPEED", "feet per minute"),
+        new(SimConnectField.HeadingTrue, "PLANE HEADING DEGREES TRUE", "degrees"),
+        new(SimConnectField.Bank, "PLANE BANK DEGREES", "degrees"),
+        new(SimConnectField.Pitch, "PLANE PITCH DEGREES", "degrees"),
+        new(SimConnectField.OnGround, "SIM ON GROUND", "bool"),
+        new(SimConnectField.Engine1Combustion, "GENERAL ENG COMBUSTION:1", "bool"),
+        new(SimConnectField.ApuGeneratorSwitch, "APU GENERATOR SWITCH", "bool"),
+        new(SimConnectField.FuelTotalQuantityWeight, "FUEL TOTAL QUANTITY WEIGHT", "pounds"),
+        new(SimConnectField.AirspeedIndicated, "AIRSPEED INDICATED", "knots"),
+        new(SimConnectField.GearHandlePosition, "GEAR HANDLE POSITION", "bool"),
+        new(SimConnectField.FlapsHandleIndex, "FLAPS HANDLE INDEX", "number"),
+        new(SimConnectField.AutopilotMaster, "AUTOPILOT MASTER", "bool"),
+        new(SimConnectField.LightLanding, "LIGHT LANDING", "bool"),
+        new(SimConnectField.LightStrobe, "LIGHT STROBE", "bool"),
+        new(SimConnectField.LightBeacon, "LIGHT BEACON", "bool"),
+        new(SimConnectField.LightTaxi, "LIGHT TAXI", "bool"),
+        new(SimConnectField.SpoilersHandlePosition, "SPOILERS HANDLE POSITION", "percent"),
+        new(SimConnectField.GForce, "G FORCE", "gforce"),
+        new(SimConnectField.StallWarning, "STALL WARNING", "bool"),
+        new(SimConnectField.OverspeedWarning, "OVERSPEED WARNING", "bool"),
+        new(SimConnectField.FuelLeftQuantity, "FUEL LEFT QUANTITY", "gallons"),
+        new(SimConnectField.FuelLeftCapacity, "FUEL LEFT CAPACITY", "gallons"),
+        new(SimConnectField.FuelRightQuantity, "FUEL RIGHT QUANTITY", "gallons"),
+        new(SimConnectField.FuelRightCapacity, "FUEL RIGHT CAPACITY", "gallons"),
+        new(SimConnectField.CrashFlag, "CRASH FLAG", "bool"),
+        new(SimConnectField.IsSlewActive, "IS SLEW ACTIVE", "bool"),
+        new(SimConnectField.ParkingBrakePosition, "BRAKE PARKING POSITION", "bool"),
+        new(SimConnectField.ZuluTime, "ZULU TIME", "seconds"),
+        new(SimConnectField.LocalTime, "LOCAL TIME", "seconds"),
+        new(SimConnectField.GsxBoardingState, "L:FSDT_GSX_BOARDING_STATE", "number"),
+        new(SimConnectField.GsxDeboardingState, "L:FSDT_GSX_DEBOARDING_STATE", "number"),
+        new(SimConnectField.GsxDepartureState, "L:FSDT_GSX_DEPARTURE_STATE", "number"),
+        new(SimConnectField.GsxCouatlStarted, "L:FSDT_GSX_COUATL_STARTED", "number"),
+    ];
+}

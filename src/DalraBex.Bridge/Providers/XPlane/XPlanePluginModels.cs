@@ -1,0 +1,40 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace DalraBex.Bridge.Providers.XPlane;
+
+internal sealed record XPlanePluginFrame(
+    int OnGround,
+    int Engine1Running,
+    double GroundSpeedMs,
+    double VerticalSpeedFpm,
+    double Latitude,
+    double Longitude,
+    double ElevationM,
+    double HeadingTrue,
+    double Roll,
+    double Pitch,
+    int ApuRunning,
+    double FuelTotalKg,
+    double IndicatedAirspeedKts,
+    int GearHandleDown,
+    double FlapHandleRatio,
+    int AutopilotServosOn,
+    int LandingLightsOn,
+    int StrobeLightsOn,
+    int BeaconOn,
+    int TaxiLightOn,
+    double SpeedbrakeRatio,
+    double GNormal,
+    int StallWarning,
+    int OverVne,
+    double FuelCapacityKg,
+    int HasCrashed,
+    int Paused,
+    double ParkingBrakeRatio,
+    string AircraftIcao,
+    string Registration,
+    double? SimZuluTimeSec,
+    double? SimLocalTimeSec,
+    double[] FuelTankKg,
+    double[] FuelTankCapacityRatios);
