@@ -114,7 +114,7 @@ internal sealed class SimConnectNative : ISimConnectNative
             SimConnectDispatchKind.Exception,
             0,
             ExceptionCode: exception.dwException,
-            ExceptionIndex: exception.dwIndex);
+            ExceptionParameterIndex: exception.dwIndex);
     }
 
     private SimConnectDispatchMessage ReadObjectDataMessage(IntPtr dispatchDataPointer)
