@@ -52,6 +52,11 @@ public sealed class SimStateProvider : ISimStateProvider
             if (!_simDataSource.IsConnected)
             {
                 StartConnectAttemptWhenDue();
+                CompleteConnectAttempt();
+            }
+
+            if (!_simDataSource.IsConnected)
+            {
                 return ToPayload(DisconnectedSnapshot, connected: false);
             }
 
@@ -92,7 +97,7 @@ public sealed class SimStateProvider : ISimStateProvider
             Math.Min(_reconnectDelay.TotalMilliseconds * 2, _bridgeOptions.ReconnectMaxIntervalMs));
     }
 
-    /// <summary>The try runs on while the stream goes on; the next read takes its result.</summary>
+    /// <summary>A try that does not end at once runs on while the stream goes on; a later read takes its result.</summary>
     private void StartConnectAttemptWhenDue()
     {
         if (_connectAttempt is null && _timeProvider.GetUtcNow() >= _nextConnectAttemptAt)
