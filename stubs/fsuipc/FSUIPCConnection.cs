@@ -18,7 +18,6 @@ public static class FSUIPCConnection
     private static readonly object Sync = new();
     private static readonly List<IStateOffset> CreatedOffsets = [];
     private static readonly Dictionary<string, double> WrittenLVars = [];
-    private static Dictionary<int, string> _offsetValues = [];
     private static Dictionary<string, string> _lvarValues = [];
     private static string? _stateFile;
 
@@ -44,7 +43,7 @@ public static class FSUIPCConnection
 
         lock (Sync)
         {
-            _offsetValues = [];
+            var offsetValues = new Dictionary<int, string>();
             _lvarValues = [];
             foreach (var line in lines)
             {
@@ -56,7 +55,7 @@ public static class FSUIPCConnection
 
                 if (parts[0].StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                 {
-                    _offsetValues[int.Parse(parts[0][2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture)] = parts[1];
+                    offsetValues[int.Parse(parts[0][2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture)] = parts[1];
                 }
                 else
                 {
@@ -66,7 +65,7 @@ public static class FSUIPCConnection
 
             foreach (var offset in CreatedOffsets)
             {
-                offset.SetValue(_offsetValues.GetValueOrDefault(offset.Address));
+                offset.SetValue(offsetValues.GetValueOrDefault(offset.Address));
             }
         }
     }
