@@ -50,6 +50,15 @@ public class Program
                 return;
             }
 
+            var origin = context.Request.Headers.Origin.ToString();
+            var allowedOrigins = context.RequestServices
+                .GetRequiredService<Microsoft.Extensions.Options.IOptions<BridgeOptions>>().Value.AllowedOrigins;
+            if (origin.Length > 0 && !allowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase))
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                return;
+            }
+
             using var webSocket = await context.WebSockets.AcceptWebSocketAsync();
             var streamer = context.RequestServices.GetRequiredService<BridgeWebSocketStreamer>();
             var receiver = context.RequestServices.GetRequiredService<BridgeWebSocketCommandReceiver>();

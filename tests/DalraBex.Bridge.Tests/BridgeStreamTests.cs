@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.WebSockets;
 using DalraBex.Bridge.Providers;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,13 +10,26 @@ namespace DalraBex.Bridge.Tests;
 public class BridgeStreamTests
 {
     [Fact]
-    public async Task PlainRequestToWsIsRefused()
+    public async Task PlainRequestAndPagesOfOtherOriginsAreRefusedOnWs()
     {
-        await using var factory = BridgeClient.CreateFactory("Automatic");
+        await using var factory = BridgeClient.CreateFactory(
+            "Automatic",
+            builder => builder.UseSetting("Bridge:AllowedOrigins:0", "http://localhost:3000"));
 
         var response = await factory.CreateClient().GetAsync("/ws");
-
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+
+        Task<WebSocket> ConnectFrom(string origin)
+        {
+            var client = factory.Server.CreateWebSocketClient();
+            client.ConfigureRequest = request => request.Headers.Origin = origin;
+            return client.ConnectAsync(new Uri(factory.Server.BaseAddress, "ws"), CancellationToken.None);
+        }
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectFrom("https://example.com"));
+        Assert.Contains("403", refused.Message);
+        using var allowed = await ConnectFrom("http://localhost:3000");
+        Assert.Equal(WebSocketState.Open, allowed.State);
     }
 
     [Fact]

@@ -11,4 +11,7 @@ public sealed class BridgeOptions
     public int ReconnectBaseIntervalMs { get; init; } = 2000;
 
     public int ReconnectMaxIntervalMs { get; init; } = 30000;
+
+    /// <summary>The browser origins whose pages may use /ws; a request without an Origin header always may.</summary>
+    public string[] AllowedOrigins { get; init; } = [];
 }
