@@ -10,7 +10,7 @@ public class Program
     private static void Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.Services.Configure<BridgeOptions>(builder.Configuration.GetSection("Bridge"));
+        builder.Services.Configure<BridgeOptions>(builder.Configuration.GetSection(BridgeOptions.ConfigurationKey));
 
         builder.Services.AddSingleton(TimeProvider.System);
         builder.Services.AddSingleton<ISimConnectNative, SimConnectNative>();

@@ -84,7 +84,7 @@ public sealed class BridgeWebSocketCommandReceiver
             return;
         }
 
-        if (command == null || command.Type != "writeLVar" || string.IsNullOrWhiteSpace(command.Name))
+        if (command == null || command.Type != BridgeMessageType.WriteLVar || string.IsNullOrWhiteSpace(command.Name))
         {
             return;
         }

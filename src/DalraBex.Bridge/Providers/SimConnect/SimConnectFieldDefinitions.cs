@@ -37,9 +37,9 @@ internal static class SimConnectFieldDefinitions
         new(SimConnectField.ParkingBrakePosition, "BRAKE PARKING POSITION", "bool"),
         new(SimConnectField.ZuluTime, "ZULU TIME", "seconds"),
         new(SimConnectField.LocalTime, "LOCAL TIME", "seconds"),
-        new(SimConnectField.GsxBoardingState, "L:FSDT_GSX_BOARDING_STATE", "number"),
-        new(SimConnectField.GsxDeboardingState, "L:FSDT_GSX_DEBOARDING_STATE", "number"),
-        new(SimConnectField.GsxDepartureState, "L:FSDT_GSX_DEPARTURE_STATE", "number"),
-        new(SimConnectField.GsxCouatlStarted, "L:FSDT_GSX_COUATL_STARTED", "number"),
+        new(SimConnectField.GsxBoardingState, GsxLVars.BoardingState, "number"),
+        new(SimConnectField.GsxDeboardingState, GsxLVars.DeboardingState, "number"),
+        new(SimConnectField.GsxDepartureState, GsxLVars.DepartureState, "number"),
+        new(SimConnectField.GsxCouatlStarted, GsxLVars.CouatlStarted, "number"),
     ];
 }
