@@ -4,6 +4,7 @@ using DalraBex.Bridge.Services;
 using DalraBex.Bridge.Providers;
 using DalraBex.Bridge.Providers.SimConnect;
 using DalraBex.Bridge.Providers.XPlane;
+using Microsoft.Extensions.Options;
 
 public class Program
 {
@@ -20,7 +21,7 @@ public class Program
         builder.Services.AddSingleton<SimDataSourceProbe>();
         builder.Services.AddSingleton<ISimDataSource>(serviceProvider =>
         {
-            var options = serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BridgeOptions>>().Value;
+            var options = serviceProvider.GetRequiredService<IOptions<BridgeOptions>>().Value;
 
             var candidates = new SimDataSourceCandidates(
                 serviceProvider.GetRequiredService<SimConnectDataSource>(),
@@ -52,7 +53,7 @@ public class Program
 
             var origin = context.Request.Headers.Origin.ToString();
             var allowedOrigins = context.RequestServices
-                .GetRequiredService<Microsoft.Extensions.Options.IOptions<BridgeOptions>>().Value.AllowedOrigins;
+                .GetRequiredService<IOptions<BridgeOptions>>().Value.AllowedOrigins;
             if (origin.Length > 0 && !allowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase))
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
@@ -70,8 +71,7 @@ public class Program
             await Task.WhenAny(streamTask, receiveTask);
             linkedCts.Cancel();
 
-            Task[] completionTasks = [streamTask, receiveTask];
-            await Task.WhenAll(completionTasks)
+            await Task.WhenAll(streamTask, receiveTask)
                 .ContinueWith(_ => { }, TaskScheduler.Default);
         });
 

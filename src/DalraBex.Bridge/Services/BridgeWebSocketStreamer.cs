@@ -1,19 +1,18 @@
 using System.Net.WebSockets;
-using System.Text.Json;
 using DalraBex.Bridge.Contracts;
+using Microsoft.Extensions.Options;
 
 namespace DalraBex.Bridge.Services;
 
 public sealed class BridgeWebSocketStreamer
 {
     private readonly BridgeOptions _bridgeOptions;
-    private readonly JsonSerializerOptions _jsonSerializerOptions;
     private readonly ILogger<BridgeWebSocketStreamer> _logger;
     private readonly ISimStateProvider _simStateProvider;
     private readonly TimeProvider _timeProvider;
 
     public BridgeWebSocketStreamer(
-        Microsoft.Extensions.Options.IOptions<BridgeOptions> bridgeOptions,
+        IOptions<BridgeOptions> bridgeOptions,
         ISimStateProvider simStateProvider,
         TimeProvider timeProvider,
         ILogger<BridgeWebSocketStreamer> logger)
@@ -22,7 +21,6 @@ public sealed class BridgeWebSocketStreamer
         _simStateProvider = simStateProvider;
         _timeProvider = timeProvider;
         _logger = logger;
-        _jsonSerializerOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
     }
 
     public async Task StreamAsync(WebSocket webSocket, CancellationToken cancellationToken)

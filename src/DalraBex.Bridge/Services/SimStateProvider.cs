@@ -1,5 +1,6 @@
 using DalraBex.Bridge.Contracts;
 using DalraBex.Bridge.Providers;
+using Microsoft.Extensions.Options;
 
 namespace DalraBex.Bridge.Services;
 
@@ -30,7 +31,7 @@ public sealed class SimStateProvider : ISimStateProvider
 
     public SimStateProvider(
         ISimDataSource simDataSource,
-        Microsoft.Extensions.Options.IOptions<BridgeOptions> bridgeOptions,
+        IOptions<BridgeOptions> bridgeOptions,
         TimeProvider timeProvider,
         ILogger<SimStateProvider> logger)
     {
