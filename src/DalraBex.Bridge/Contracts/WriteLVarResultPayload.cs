@@ -1,3 +1,3 @@
 namespace DalraBex.Bridge.Contracts;
 
-public sealed record WriteLVarResultPayload(string? RequestId, string Name, bool Ok, string Reason);
+public sealed record WriteLVarResultPayload(string? RequestId, string Name, bool Ok, string? Reason);

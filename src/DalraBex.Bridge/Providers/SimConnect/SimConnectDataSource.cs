@@ -35,10 +35,10 @@ internal sealed class SimConnectDataSource : ISimDataSource
     private readonly ISimConnectNative _native;
     private readonly ILogger<SimConnectDataSource> _logger;
     private readonly TimeSpan _firstSnapshotTimeout;
-    private double[] _latestSnapshotValues;
+    private double[]? _latestSnapshotValues;
     private bool _isPaused;
-    private string _aircraftModel;
-    private string _registration;
+    private string? _aircraftModel;
+    private string? _registration;
 
     /// <summary>LVar name → data definition id for writable variables.</summary>
     private readonly Dictionary<string, uint> _writableLVarDefinitionIds = new();
@@ -175,11 +175,11 @@ internal sealed class SimConnectDataSource : ISimDataSource
         _native.AddStringToDataDefinition(RegistrationDefinitionId, "ATC ID");
     }
 
-    public Task<SimSnapshot> TryReadSnapshotAsync(CancellationToken cancellationToken)
+    public Task<SimSnapshot?> TryReadSnapshotAsync(CancellationToken cancellationToken)
     {
         if (!IsConnected)
         {
-            return Task.FromResult<SimSnapshot>(null);
+            return Task.FromResult<SimSnapshot?>(null);
         }
 
         try
@@ -191,7 +191,7 @@ internal sealed class SimConnectDataSource : ISimDataSource
             if (!DrainDispatchQueue())
             {
                 IsConnected = false;
-                return Task.FromResult<SimSnapshot>(null);
+                return Task.FromResult<SimSnapshot?>(null);
             }
 
             return Task.FromResult(_latestSnapshotValues is null ? null : MapToSnapshot(_latestSnapshotValues));
@@ -200,7 +200,7 @@ internal sealed class SimConnectDataSource : ISimDataSource
         {
             _logger.LogWarning(ex, "SimConnect snapshot read failed, marking disconnected.");
             IsConnected = false;
-            return Task.FromResult<SimSnapshot>(null);
+            return Task.FromResult<SimSnapshot?>(null);
         }
     }
 
@@ -240,7 +240,7 @@ internal sealed class SimConnectDataSource : ISimDataSource
         return true;
     }
 
-    private void RecordSnapshotValues(double[] values)
+    private void RecordSnapshotValues(double[]? values)
     {
         if (values is null || values.Length < FlightFieldCount)
         {

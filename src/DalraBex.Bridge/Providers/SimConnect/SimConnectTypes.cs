@@ -11,9 +11,9 @@ namespace DalraBex.Bridge.Providers.SimConnect;
 internal sealed record SimConnectDispatchMessage(
     SimConnectDispatchKind Kind,
     uint RequestId = 0,
-    double[] Values = null,
+    double[]? Values = null,
     uint EventId = 0,
     uint EventData = 0,
     uint ExceptionCode = 0,
     uint ExceptionParameterIndex = 0,
-    string Text = null);
+    string? Text = null);

@@ -24,7 +24,7 @@ internal static class XPlanePluginFrameParser
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
 
-    public static SimSnapshot TryParseSnapshot(ReadOnlySpan<byte> datagram)
+    public static SimSnapshot? TryParseSnapshot(ReadOnlySpan<byte> datagram)
     {
         XPlanePluginFrame? frame = TryDeserializeFrame(datagram);
         return frame is null ? null : ToSnapshot(frame);
