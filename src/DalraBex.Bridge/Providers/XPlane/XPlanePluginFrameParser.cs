@@ -45,7 +45,7 @@ internal static class XPlanePluginFrameParser
 
     private static SimSnapshot ToSnapshot(XPlanePluginFrame frame)
     {
-        (double departureTankLevel, double arrivalTankLevel) = OutermostTankFuelFractions(frame);
+        (double firstTankLevel, double lastTankLevel) = OutermostTankFuelFractions(frame);
 
         return new SimSnapshot(
             OnGround: frame.OnGround != 0,
@@ -71,8 +71,8 @@ internal static class XPlanePluginFrameParser
             GForceRaw: frame.GNormal,
             StallWarning: frame.StallWarning != 0,
             OverspeedWarning: frame.OverVne != 0,
-            FuelLeftLevel: departureTankLevel,
-            FuelRightLevel: arrivalTankLevel,
+            FuelLeftLevel: firstTankLevel,
+            FuelRightLevel: lastTankLevel,
             CrashFlag: frame.HasCrashed != 0,
             IsPaused: frame.Paused != 0,
             LightTaxiOn: frame.TaxiLightOn != 0,
@@ -89,7 +89,7 @@ internal static class XPlanePluginFrameParser
     /// A tank counts as fitted when its share of the total fuel capacity is above zero.
     /// Returns (0, 0) when no tank is fitted.
     /// </summary>
-    private static (double DepartureTankLevel, double ArrivalTankLevel) OutermostTankFuelFractions(XPlanePluginFrame frame)
+    private static (double FirstTankLevel, double LastTankLevel) OutermostTankFuelFractions(XPlanePluginFrame frame)
     {
         double[] tankKilograms = frame.FuelTankKg ?? [];
         double[] capacityRatios = frame.FuelTankCapacityRatios ?? [];
