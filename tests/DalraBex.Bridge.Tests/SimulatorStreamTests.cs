@@ -125,10 +125,10 @@ public class SimulatorStreamTests
     {
         var snapshot = XPlanePluginFrameParser.TryParseSnapshot(
             """{"parkingBrakeRatio":0.5,"fuelCapacityKg":1000,"fuelTankKg":[0,100,200,25,0],"fuelTankCapacityRatios":[0,0.2,0.5,0.1,0]}"""u8);
-        Assert.True(snapshot.ParkingBrakeSet);
+        Assert.True(snapshot!.ParkingBrakeSet);
         Assert.Equal((0.5, 0.25), (snapshot.FuelLeftLevel, snapshot.FuelRightLevel));
 
-        Assert.False(XPlanePluginFrameParser.TryParseSnapshot("""{"parkingBrakeRatio":0.49}"""u8).ParkingBrakeSet);
+        Assert.False(XPlanePluginFrameParser.TryParseSnapshot("""{"parkingBrakeRatio":0.49}"""u8)!.ParkingBrakeSet);
         Assert.Null(XPlanePluginFrameParser.TryParseSnapshot("""{"roll":"level"}"""u8));
         Assert.Null(XPlanePluginFrameParser.TryParseSnapshot("not json"u8));
     }
